@@ -14,10 +14,11 @@ using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
-using Player = global::Player;
 
 namespace RoundsBugfixes.Plugin
 {
+    using Player = global::Player;
+
     [BepInPlugin(Id, "Bugfixes", "1.0.1")]
     public sealed class Plugin : BaseUnityPlugin
     {
@@ -553,6 +554,8 @@ namespace RoundsBugfixes.Plugin
             Plugin.ResetRoomRematch();
         }
     }
+
+    internal enum RematchMapStatus { Waiting, Ready, TimedOut }
 
     internal sealed class RematchMapWait
     {

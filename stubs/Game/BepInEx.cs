@@ -1,0 +1,67 @@
+// Stand-in for BepInEx: the plug-in attribute, base class, logger and paths, and the one HarmonyX
+// member (UnpatchSelf) that BepInEx's Harmony has and Lib.Harmony lacks.
+using System;
+using System.IO;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin plugin = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            Logger = new ManualLogSource(plugin?.Name ?? GetType().Name);
+        }
+
+        public ManualLogSource Logger { get; }
+    }
+
+    public static class Paths
+    {
+        // The BepInEx folder beside the game's executable.
+        public static string BepInExRootPath =>
+            Path.Combine(Path.GetDirectoryName(typeof(Paths).Assembly.Location), "BepInEx");
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        private readonly string _source;
+        public ManualLogSource(string sourceName) => _source = sourceName;
+        public void LogInfo(object data) => Console.WriteLine("[Info   :" + _source + "] " + data);
+        public void LogWarning(object data) => Console.WriteLine("[Warning:" + _source + "] " + data);
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    // BepInEx's settings file; no member of it is used here.
+    public class ConfigFile { }
+}
+
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
