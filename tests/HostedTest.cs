@@ -5,7 +5,6 @@ using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using RoundsBugfixes.Plugin;
-using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
