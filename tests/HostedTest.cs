@@ -73,8 +73,8 @@ namespace RoundsBugfixes.Tests
         {
             GM_ArmsRace.instance.GameOver(0);
             Program.RunFrames(2);
+            Assert.True(UIHandler.instance.popUpHandler.isPicking);
             Traverse prompt = Traverse.Create(UIHandler.instance.popUpHandler);
-            Assert.True(prompt.Field("isPicking").GetValue<bool>());
             prompt.Field("currentYesNo").SetValue(PopUpHandler.YesNo.Yes);
             prompt.Method("DonePicking").GetValue();
         }

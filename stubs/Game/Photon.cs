@@ -30,7 +30,6 @@ namespace Photon.Realtime
 
     public class Room
     {
-        public string Name;
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
     }
 }
@@ -55,7 +54,7 @@ namespace Photon.Pun
 
         public static bool JoinRoom(string roomName)
         {
-            CurrentRoom = new Room { Name = roomName };
+            CurrentRoom = new Room();
             CurrentRoom.Players[LocalPlayer.ActorNumber] = LocalPlayer;
             foreach (MonoBehaviourPunCallbacks callbacks in GameObject.Live<MonoBehaviourPunCallbacks>()) callbacks.OnJoinedRoom();
             return true;

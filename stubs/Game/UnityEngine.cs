@@ -101,7 +101,7 @@ namespace UnityEngine
         }
 
         internal static IEnumerable<T> Live<T>() =>
-            All.Where(o => !o.destroyed && o.activeInHierarchy).SelectMany(o => o._components)
+            All.Where(o => o.activeInHierarchy).SelectMany(o => o._components)
                .Where(c => !c.destroyed && (!(c is Behaviour b) || b.enabled)).OfType<T>().ToList();
 
         internal void DestroyAll()
@@ -329,16 +329,20 @@ namespace UnityEngine
         };
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) =>
+            Apply(width, height, fullscreenMode);
+
+        // Applied directly, not through the other overload, as each is a separate call to patch.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void SetResolution(int width, int height, bool fullscreen) =>
+            Apply(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
+
+        private static void Apply(int width, int height, FullScreenMode mode)
         {
             Screen.width = width;
             Screen.height = height;
-            fullScreenMode = fullscreenMode;
+            fullScreenMode = mode;
         }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void SetResolution(int width, int height, bool fullscreen) =>
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     // The stand-in's OS fonts, "Arial" and "Segoe UI", hold Latin and Cyrillic.
