@@ -41,10 +41,13 @@ namespace RoundsBugfixes.Plugin
         private void Awake()
         {
             Instance = this;
-            // A command-line value overrides the default trace path. A bare prefix yields an empty
-            // path.
-            string path = CommandLineValue("--rounds-bugfixes-trace=") ??
-                          Path.Combine(Paths.BepInExRootPath, "Bugfixes.trace.log");
+            // A command-line value overrides the default trace path. A bare prefix keeps the
+            // default.
+            string path = CommandLineValue("--rounds-bugfixes-trace=");
+            if (string.IsNullOrEmpty(path))
+            {
+                path = Path.Combine(Paths.BepInExRootPath, "Bugfixes.trace.log");
+            }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             // The log is overwritten on each launch and flushed on every write, so lines written
             // before an exit are kept.

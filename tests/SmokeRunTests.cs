@@ -22,7 +22,9 @@ namespace RoundsBugfixes.Tests
                    { UseShellExecute = false }))
             {
                 Assert.True(process.WaitForExit(60000));
-                return (process.ExitCode, File.ReadAllText(trace));
+                // With no trace written at the given path, the plug-in wrote the default one.
+                return (process.ExitCode, File.ReadAllText(File.Exists(trace) ? trace
+                    : Path.Combine(Path.GetDirectoryName(game), "BepInEx", "Bugfixes.trace.log")));
             }
         }
 
@@ -30,6 +32,10 @@ namespace RoundsBugfixes.Tests
         public void SandboxFontSmokeCompletes()
         {
             (int code, string trace) = Run("--rounds-bugfixes-sandbox-font-smoke");
+            Assert.Equal(0, code);
+            Assert.Contains("\tsandbox_font_smoke_complete\t", trace);
+            // A bare trace prefix, given first, keeps the default trace path.
+            (code, trace) = Run("--rounds-bugfixes-trace= --rounds-bugfixes-sandbox-font-smoke");
             Assert.Equal(0, code);
             Assert.Contains("\tsandbox_font_smoke_complete\t", trace);
         }
