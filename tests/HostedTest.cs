@@ -24,10 +24,11 @@ namespace RoundsBugfixes.Tests
 
         public void Dispose() => Program.ShutDown();
 
+        protected static string TracePath => Path.Combine(Paths.BepInExRootPath, "Bugfixes.trace.log");
+
         protected static string Trace()
         {
-            string path = Path.Combine(Paths.BepInExRootPath, "Bugfixes.trace.log");
-            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream stream = new FileStream(TracePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (StreamReader reader = new StreamReader(stream))
             {
                 return reader.ReadToEnd();

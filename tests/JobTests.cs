@@ -1,5 +1,4 @@
 using System.IO;
-using BepInEx;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using RoundsBugfixes.Plugin;
@@ -21,7 +20,7 @@ namespace RoundsBugfixes.Tests
             gun.ResetStats();
             Assert.True(gun.dontAllowAutoFire);
             // The trace is closed: it can be opened with no sharing.
-            File.Open(Path.Combine(Paths.BepInExRootPath, "Bugfixes.trace.log"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            File.Open(TracePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
