@@ -1,11 +1,8 @@
 using System;
 using System.Collections;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace RoundsBugfixes.Plugin
 {

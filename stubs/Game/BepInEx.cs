@@ -45,12 +45,6 @@ namespace BepInEx.Logging
     }
 }
 
-namespace BepInEx.Configuration
-{
-    // BepInEx's settings file; no member of it is used here.
-    public class ConfigFile { }
-}
-
 namespace HarmonyLib
 {
     public static class HarmonyXExtensions
