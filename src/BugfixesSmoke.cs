@@ -1,5 +1,8 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
@@ -22,8 +25,8 @@ namespace RoundsBugfixes.Plugin
         private bool _initialMenuVerified, _rematchMenuVerified;
         private bool _initialScreenshotRequested, _initialScreenshotComplete;
         private static readonly AccessTools.FieldRef<GunAmmo, int> CurrentAmmo = AccessTools.FieldRefAccess<GunAmmo, int>("currentAmmo");
-        private readonly System.Reflection.FieldInfo _cards = AccessTools.Field(typeof(CardChoice), "spawnedCards");
-        private readonly System.Reflection.FieldInfo _pickingAnimation = AccessTools.Field(typeof(CardChoice), "isPlaying");
+        private readonly FieldInfo _cards = AccessTools.Field(typeof(CardChoice), "spawnedCards");
+        private readonly FieldInfo _pickingAnimation = AccessTools.Field(typeof(CardChoice), "isPlaying");
 
         /// <summary>
         /// Throws rather than run the test when either type can't be found, so the test never plays
@@ -52,7 +55,7 @@ namespace RoundsBugfixes.Plugin
             };
             // Only public static methods that return bool and whose name is in the list are
             // patched, so every overload of those names is covered.
-            foreach (var method in steam.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public))
+            foreach (var method in steam.GetMethods(BindingFlags.Static | BindingFlags.Public))
             {
                 if (method.ReturnType == typeof(bool) && Array.IndexOf(steamMethods, method.Name) >= 0)
                 {
@@ -75,7 +78,7 @@ namespace RoundsBugfixes.Plugin
         /// match offers Demonic pact and the rematch offers SPRAY. If the card isn't in the deck,
         /// the random pick stands.
         /// </summary>
-        private static void OfferTestCardFirst(CardChoice __instance, System.Collections.Generic.List<GameObject> ___spawnedCards, ref GameObject __result)
+        private static void OfferTestCardFirst(CardChoice __instance, List<GameObject> ___spawnedCards, ref GameObject __result)
         {
             var smoke = Plugin.Instance?.GetComponent<BugfixesSmoke>();
             if (smoke == null || ___spawnedCards.Count != 0) return;
@@ -99,7 +102,7 @@ namespace RoundsBugfixes.Plugin
         /// Waits for the menu, starts local multiplayer, then joins and readies two players. Each
         /// step waits at least one frame so the game can react before the next one.
         /// </summary>
-        private System.Collections.IEnumerator Start()
+        private IEnumerator Start()
         {
             _plugin = GetComponent<Plugin>();
             _started = Time.realtimeSinceStartup;
@@ -157,7 +160,7 @@ namespace RoundsBugfixes.Plugin
             if (cardChoice != null && cardChoice.IsPicking && cardChoice.pickrID >= 0 && !(bool)_pickingAnimation.GetValue(cardChoice))
             {
                 if (_rematchRequested && !PromptClosed()) { Fail("rematch_prompt_visible_during_pick"); return; }
-                var cards = (System.Collections.Generic.List<GameObject>)_cards.GetValue(cardChoice);
+                var cards = (List<GameObject>)_cards.GetValue(cardChoice);
                 if (cards.Count > 0)
                 {
                     _plugin.WriteTrace("bugfixes_local_card_picked", "player=" + cardChoice.pickrID);
@@ -214,7 +217,7 @@ namespace RoundsBugfixes.Plugin
             if (smoke != null && smoke._matchEnded) smoke.StartCoroutine(smoke.AcceptRematch());
         }
 
-        private System.Collections.IEnumerator AcceptRematch()
+        private IEnumerator AcceptRematch()
         {
             // Gives the prompt 0.75 seconds to open before answering it.
             yield return new WaitForSecondsRealtime(0.75f);
@@ -242,7 +245,7 @@ namespace RoundsBugfixes.Plugin
         /// the same entered map, two live players, closed menus, zeroed scores and a single map
         /// load.
         /// </summary>
-        private System.Collections.IEnumerator CheckStableRematch(GM_ArmsRace game)
+        private IEnumerator CheckStableRematch(GM_ArmsRace game)
         {
             yield return CaptureBattle("rematch");
             var map = MapManager.instance.currentMap;
@@ -297,7 +300,7 @@ namespace RoundsBugfixes.Plugin
             internal void CountProjectile(GameObject projectile) => projectiles++;
         }
 
-        private System.Collections.IEnumerator CheckHeldFire(string stage)
+        private IEnumerator CheckHeldFire(string stage)
         {
             var state = new HeldFireState();
             var first = PlayerManager.instance.players.Find(candidate => candidate.TeamID == 0);
@@ -319,7 +322,7 @@ namespace RoundsBugfixes.Plugin
             }
 
             var input = first.GetComponent<GeneralInput>();
-            System.ValueTuple<bool, Vector3, bool, bool, bool> oldInput = (
+            var oldInput = (
                 input.controlledElseWhere, input.aimDirection, input.shootIsPressed, input.shootWasPressed, input.shootWasReleased
             );
             state.projectiles = 0;
@@ -358,15 +361,15 @@ namespace RoundsBugfixes.Plugin
             finally
             {
                 gun.ShootPojectileAction -= state.CountProjectile;
-                input.controlledElseWhere = oldInput.Item1;
-                input.aimDirection = oldInput.Item2;
-                input.shootIsPressed = oldInput.Item3;
-                input.shootWasPressed = oldInput.Item4;
-                input.shootWasReleased = oldInput.Item5;
+                input.controlledElseWhere = oldInput.controlledElseWhere;
+                input.aimDirection = oldInput.aimDirection;
+                input.shootIsPressed = oldInput.shootIsPressed;
+                input.shootWasPressed = oldInput.shootWasPressed;
+                input.shootWasReleased = oldInput.shootWasReleased;
             }
         }
 
-        private System.Collections.IEnumerator CaptureBattle(string stage)
+        private IEnumerator CaptureBattle(string stage)
         {
             // Waits up to 10 seconds for the map to be entered, then 1.5 seconds more before
             // capturing.
@@ -387,13 +390,13 @@ namespace RoundsBugfixes.Plugin
             if (captureMethod == null || tracePath == null) { Fail("framebuffer_capture_unavailable"); yield break; }
             // The image goes next to the trace file. For a trace at /run/trace.log, the first
             // capture is /run/local-initial.png.
-            var output = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(tracePath)), "local-" + stage + ".png");
+            var output = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(tracePath)), "local-" + stage + ".png");
             captureMethod.Invoke(null, new object[] { output, 1 });
             // The file may appear some time after the call, so the loop polls up to 5 seconds for
             // a non-empty file.
             var deadline = Time.realtimeSinceStartup + 5f;
-            while ((!System.IO.File.Exists(output) || new System.IO.FileInfo(output).Length == 0) && Time.realtimeSinceStartup < deadline) yield return null;
-            if (!System.IO.File.Exists(output) || new System.IO.FileInfo(output).Length == 0) { Fail("framebuffer_capture_missing;stage=" + stage); yield break; }
+            while ((!File.Exists(output) || new FileInfo(output).Length == 0) && Time.realtimeSinceStartup < deadline) yield return null;
+            if (!File.Exists(output) || new FileInfo(output).Length == 0) { Fail("framebuffer_capture_missing;stage=" + stage); yield break; }
             _plugin.WriteTrace("bugfixes_local_screenshot", "stage=" + stage + ";path=" + output);
             yield return CheckHeldFire(stage);
         }
