@@ -297,11 +297,10 @@ namespace RoundsBugfixes.Plugin
             if (PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode)
             {
                 CancelRematch();
-                Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
                 Hashtable clearedReadiness = new Hashtable();
                 // Photon removes a custom property that is set to null.
                 clearedReadiness.Add(RematchProtocol.ReadyKey, null);
-                localPlayer.SetCustomProperties(clearedReadiness);
+                PhotonNetwork.LocalPlayer.SetCustomProperties(clearedReadiness);
                 return;
             }
             ResetRoomRematch();
@@ -465,10 +464,9 @@ namespace RoundsBugfixes.Plugin
                 }
                 if (publish)
                 {
-                    Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
                     Hashtable properties = new Hashtable();
                     properties.Add(RematchProtocol.ReadyKey, localMap);
-                    bool queued = localPlayer.SetCustomProperties(properties);
+                    bool queued = PhotonNetwork.LocalPlayer.SetCustomProperties(properties);
                     WriteTrace("rematch_ready_publish", "state=" + localMap + ";queued=" + queued);
                 }
                 if (status == RematchMapStatus.Ready)
@@ -543,13 +541,12 @@ namespace RoundsBugfixes.Plugin
         public override void OnJoinedRoom()
         {
             Plugin.ResetRoomRematch();
-            Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
             Hashtable protocol = new Hashtable();
             // Each client advertises its protocol version and clears any readiness left from an
             // earlier room.
             protocol.Add(RematchProtocol.CapabilityKey, RematchProtocol.Version);
             protocol.Add(RematchProtocol.ReadyKey, null);
-            localPlayer.SetCustomProperties(protocol);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(protocol);
         }
 
         public override void OnLeftRoom()
