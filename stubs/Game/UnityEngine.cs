@@ -64,7 +64,7 @@ namespace UnityEngine
         {
             foreach (Component component in _components.ToArray())
             {
-                if (!(component is Behaviour behaviour) || !behaviour.enabled) continue;
+                if (!(component is Behaviour behaviour)) continue;
                 if (now) behaviour.Wake();
                 else
                 {
@@ -102,7 +102,7 @@ namespace UnityEngine
 
         internal static IEnumerable<T> Live<T>() =>
             All.Where(o => o.activeInHierarchy).SelectMany(o => o._components)
-               .Where(c => !c.destroyed && (!(c is Behaviour b) || b.enabled)).OfType<T>().ToList();
+               .Where(c => !c.destroyed).OfType<T>().ToList();
 
         internal void DestroyAll()
         {
@@ -142,21 +142,9 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool _enabled = true;
         internal bool awoken, started;
 
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (!value && gameObject.activeInHierarchy) Send("OnDisable");
-            }
-        }
-
-        public bool isActiveAndEnabled => _enabled && !destroyed && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => !destroyed && gameObject.activeInHierarchy;
 
         internal void Wake()
         {
